@@ -19,6 +19,7 @@ namespace BreakpointTransmission.Service {
 
             IHttpHandler handler = new BreakpointAcceptFileHandler();
             handler.ProcessRequest(context);
+            app.CompleteRequest();
         }
     }
 }

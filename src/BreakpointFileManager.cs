@@ -3,6 +3,7 @@ using System.Text;
 using System.Web;
 using BreakpointTransmission.Service.Plugin;
 using BreakpointTransmission.Service.Entry;
+using BreakpointTransmission.Service.Logging;
 using System.IO;
 using System.IO.Compression;
 using System.Web.Configuration;
@@ -117,7 +118,7 @@ namespace BreakpointTransmission.Service {
             }
 
             //验证是否有实体主体文件
-            if (!m_Request.HasEntityBody()) {
+            if (!m_Request.HasEntityBody() && m_Request.GetPreloadedEntityBody() == null) {
                 return;
             }
 

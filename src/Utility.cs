@@ -73,8 +73,9 @@ namespace BreakpointTransmission.Service {
 
 
         public static void CreateEmptyFile(string filePath,long fileSize) {
-            System.Diagnostics.Process cmd = new System.Diagnostics.Process();
-            cmd.StartInfo.UseShellExecute = false;
+            using (FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write)) {
+                stream.SetLength(fileSize);
+            }
         }
     }
 }

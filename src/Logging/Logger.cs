@@ -10,7 +10,7 @@ namespace BreakpointTransmission.Service.Logging {
             ILog provider = null;
 
             //加载自定义日志插件
-            if (providerConfiguration != null) {
+            if (providerConfiguration != null && !string.IsNullOrEmpty(providerConfiguration.Type)) {
                 Type type = Type.GetType(providerConfiguration.Type);
                 provider =  Activator.CreateInstance(type) as ILog;
             }

@@ -36,6 +36,7 @@ namespace BreakpointTransmission.Service.Logging {
 
             byte[] data = Encoding.UTF8.GetBytes(mes);
             m_Stream.Write(data, 0, data.Length);
+            m_Stream.Flush();
         }
 
         public void Log(string format, params object[] args) {
