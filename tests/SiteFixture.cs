@@ -51,8 +51,9 @@ namespace BreakpointTransmission.Service.Tests {
             start.EnvironmentVariables["PORT"] = port.ToString();
             start.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
             m_Host = Process.Start(start);
-            m_Host.OutputDataReceived += (s, e) => { lock (m_HostOutput) { m_HostOutput.AppendLine(e.Data); } };
-            m_Host.ErrorDataReceived += (s, e) => { lock (m_HostOutput) { m_HostOutput.AppendLine(e.Data); } };
+            DataReceivedEventHandler collect = (s, e) => { lock (m_HostOutput) { m_HostOutput.AppendLine(e.Data); } };
+            m_Host.OutputDataReceived += collect;
+            m_Host.ErrorDataReceived += collect;
             m_Host.BeginOutputReadLine();
             m_Host.BeginErrorReadLine();
 
