@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Web.Configuration;
 using RouterInterface;
+using System.Runtime.Remoting.Messaging;
 
 namespace BreakpointTransmission.Service {
     /// <summary>
@@ -130,6 +131,7 @@ namespace BreakpointTransmission.Service {
             //删除上传，删除已经存在的文件
             if (m_RequestParameter.UploadType == 1) {
                 m_IsDeleteMainFile = true;
+                m_BrekpointEntry.Block.CurrentPosition = 0;
             }
 
             //如果需要重置索引，重置文件
@@ -175,7 +177,7 @@ namespace BreakpointTransmission.Service {
                             mainFileStream.Write(data, 0, data.Length);
 
                             //后处理
-                            m_PluginManager.Process(data, block.CurrentPosition, 0, data.Length);
+                            m_PluginManager.Process(data, block.CurrentPosition - data.Length, 0, data.Length);
                             //更新索引
                             block.CurrentPosition = mainFileStream.Position;
                         } else {
@@ -196,7 +198,7 @@ namespace BreakpointTransmission.Service {
                             mainFileStream.Write(data, 0, receiveSize);
 
                             //后处理
-                            m_PluginManager.Process(data, block.CurrentPosition, 0, receiveSize);
+                            m_PluginManager.Process(data, block.CurrentPosition - receiveSize, 0, receiveSize);
 
                             //更新索引
                             block.CurrentPosition = mainFileStream.Position;
@@ -231,6 +233,7 @@ namespace BreakpointTransmission.Service {
             if (asyncResult.AsyncWaitHandle != null) {
                 try {
                     asyncResult.AsyncWaitHandle.WaitOne();
+                    ((Action)((AsyncResult)asyncResult).AsyncDelegate).EndInvoke(asyncResult);
                 } finally {
                     asyncResult.AsyncWaitHandle.Close();
                 }

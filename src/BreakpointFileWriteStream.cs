@@ -16,7 +16,7 @@ namespace BreakpointTransmission.Service {
             : this(fileName, block, 4096) { }
 
         public override void Write(byte[] array, int offset, int count) {
-            long position = this.Position + offset + count;
+            long position = this.Position + count;
             //这里可能会出现粘包情况
             if (position > m_BlockEntry.EndPosition) {
                 throw new EndOfStreamException();
@@ -26,7 +26,7 @@ namespace BreakpointTransmission.Service {
         }
 
         public override IAsyncResult BeginWrite(byte[] array, int offset, int numBytes, AsyncCallback userCallback, object stateObject) {
-            long position = this.Position + offset + numBytes;
+            long position = this.Position + numBytes;
             //这里可能会出现粘包情况
             if (position > m_BlockEntry.EndPosition) {
                 throw new EndOfStreamException();
@@ -46,13 +46,18 @@ namespace BreakpointTransmission.Service {
                     args.Block.CurrentPosition = args.Stream.Position;
 
                     if (args.UserCallback != null) {
-                        BreakpointAsyncResult userResult = new BreakpointAsyncResult(args.UserState,result.AsyncWaitHandle,result.CompletedSynchronously,result.IsCompleted);
+                        BreakpointAsyncResult userResult = new BreakpointAsyncResult(args.UserState,result.AsyncWaitHandle,result.CompletedSynchronously,result.IsCompleted) { InnerResult = result };
                         args.UserCallback(userResult);
                     }
                 }
             });
 
             return base.BeginWrite(array, offset, numBytes, callback, eventArgs);
+        }
+
+        public override void EndWrite(IAsyncResult asyncResult) {
+            BreakpointAsyncResult result = asyncResult as BreakpointAsyncResult;
+            base.EndWrite(result != null ? result.InnerResult : asyncResult);
         }
 
         private class BreakpointWriteCallbackEventArgs:EventArgs {
@@ -83,6 +88,11 @@ namespace BreakpointTransmission.Service {
 
             public bool IsCompleted {
                 get;
+            }
+
+            internal IAsyncResult InnerResult {
+                get;
+                set;
             }
         }
     }

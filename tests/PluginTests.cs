@@ -33,7 +33,7 @@ namespace BreakpointTransmission.Service.Tests {
         }
 
         public void Process(byte[] buffer, long startPosition, int offset, int readSize) {
-            Record("Process " + readSize);
+            Record("Process " + startPosition + " " + readSize);
         }
 
         private static void Record(string line) {
@@ -70,7 +70,7 @@ namespace BreakpointTransmission.Service.Tests {
             Assert.Equal(HttpStatusCode.OK, UploadTests.PostPart(m_Site, "plugin", "p.bin", data, 0, 7).StatusCode);
             Assert.Equal(HttpStatusCode.OK, UploadTests.PostPart(m_Site, "plugin", "p.bin", data, 7, 5).StatusCode);
 
-            Assert.Equal(new[] { "Init p.bin 12", "PreProcess", "Process 7", "Init p.bin 12", "PreProcess", "Process 5" },
+            Assert.Equal(new[] { "Init p.bin 12", "PreProcess", "Process 0 7", "Init p.bin 12", "PreProcess", "Process 7 5" },
                 File.ReadAllLines(Path.Combine(m_Site.SitePath, "plugin.txt")));
         }
 

@@ -73,6 +73,16 @@ namespace BreakpointTransmission.Service.Tests {
         }
 
         [Fact]
+        public void UploadType1StartsAgainFromTheFirstByte() {
+            byte[] data = Enumerable.Range(0, 22).Select(i => (byte)(i * 11)).ToArray();
+            PostPart(m_Site, "again", "c.bin", data, 0, 10);
+            HttpResponseMessage again = m_Site.Send(HttpMethod.Post, data, ("x-file-name", "c.bin"),
+                ("x-file-identity", "again"), ("x-file-size", "22"), ("x-file-uploadtype", "1"));
+            Assert.Equal(HttpStatusCode.OK, again.StatusCode);
+            Assert.Equal("22", Header(again, "x-current-position"));
+        }
+
+        [Fact]
         public void PostIsRefusedForAnExistingFileAMissingNameOrAPathOutsideUploads() {
             Directory.CreateDirectory(Path.Combine(m_Site.SitePath, "Uploads", "rules"));
             File.WriteAllText(Path.Combine(m_Site.SitePath, "Uploads", "rules", "exists.txt"), "old");

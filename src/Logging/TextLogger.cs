@@ -35,8 +35,10 @@ namespace BreakpointTransmission.Service.Logging {
                 Environment.NewLine);
 
             byte[] data = Encoding.UTF8.GetBytes(mes);
-            m_Stream.Write(data, 0, data.Length);
-            m_Stream.Flush();
+            lock (m_Stream) {
+                m_Stream.Write(data, 0, data.Length);
+                m_Stream.Flush();
+            }
         }
 
         public void Log(string format, params object[] args) {
