@@ -131,12 +131,12 @@ namespace BreakpointTransmission.Service {
             //删除上传，删除已经存在的文件
             if (m_RequestParameter.UploadType == 1) {
                 m_IsDeleteMainFile = true;
-                m_BrekpointEntry.Block.CurrentPosition = 0;
             }
 
             //如果需要重置索引，重置文件
             if (m_IsDeleteMainFile && System.IO.File.Exists(m_MainFilePath)) {
                 System.IO.File.Delete(m_MainFilePath);
+                m_BrekpointEntry.Block.CurrentPosition = 0;
             }
 
             //创建文件
