@@ -85,12 +85,12 @@ namespace BreakpointTransmission.Service {
             BreakpointFileManager manager = new BreakpointFileManager(context);
             manager.Process();
 
-            var block = manager.GetBlockInfo();
+            var entry = manager.GetBlockInfo();
 
             //上传进度&文件存在状态
-            context.Response.AddHeader(Const.Response_Parameter_CurrentPosition, block.Block.CurrentPosition.ToString());
-            context.Response.AddHeader(Const.Response_Parameter_FileExsits, block.Block.CurrentPosition == block.Block.EndPosition ? "1" : "0");
-            context.Response.AddHeader(Const.Response_Parameter_FileSize, block.File.FileSize.ToString());
+            context.Response.AddHeader(Const.Response_Parameter_CurrentPosition, entry.Block.CurrentPosition.ToString());
+            context.Response.AddHeader(Const.Response_Parameter_FileExsits, entry.Block.CurrentPosition == entry.Block.EndPosition ? "1" : "0");
+            context.Response.AddHeader(Const.Response_Parameter_FileSize, entry.File.FileSize.ToString());
 
             context.Response.Write("OK");
         }

@@ -23,7 +23,7 @@ namespace BreakpointTransmission.Service {
         private HttpContext m_Context;
         private string m_MainFilePath;
         private string m_AttachFilePath;
-        private BreakpointEntry m_BrekpointEntry;
+        private BreakpointEntry m_BreakpointEntry;
 
         private HttpWorkerRequest m_Request;
 
@@ -60,23 +60,23 @@ namespace BreakpointTransmission.Service {
                 throw new HttpException(403, "缺少必须的参数" + Const.Request_Parameter_FileName);
             }
 
-            string downloadUrl = string.Empty;
+            string mainFilePath;
 
             //获取文件保存路径
-            GetFilePath(m_Context, out m_FilePath, out downloadUrl, out m_AttachFilePath);
+            GetFilePath(m_Context, out m_FilePath, out mainFilePath, out m_AttachFilePath);
 
 
             //获取断点信息
-            m_BrekpointEntry = GetCurrentBreakpointEntry(m_AttachFilePath);
+            m_BreakpointEntry = GetCurrentBreakpointEntry(m_AttachFilePath);
             //如果不存在断点信息，或者文件信息不存在
             //新建断点信息
-            if (m_BrekpointEntry == null 
-                || m_BrekpointEntry.File == null 
-                || m_BrekpointEntry.Block==null) {
-                m_BrekpointEntry = new BreakpointEntry() {
+            if (m_BreakpointEntry == null 
+                || m_BreakpointEntry.File == null 
+                || m_BreakpointEntry.Block==null) {
+                m_BreakpointEntry = new BreakpointEntry() {
                     File = new FileEntry() {
                         FileName = m_FilePath,
-                        MainFileName = downloadUrl,
+                        MainFileName = mainFilePath,
                         FileSize = m_RequestParameter.FileSize
                     },
                     Block = new BlockEntry()
@@ -85,10 +85,10 @@ namespace BreakpointTransmission.Service {
 
             //验证请求的内容长度是否和服务器端记录一致，如果不一致则重置索引从0开始
             m_RequestContentLength = m_RequestParameter.FileSize;
-            if ((!System.IO.File.Exists(m_BrekpointEntry.File.MainFileName))
-                || m_RequestContentLength != m_BrekpointEntry.Block.EndPosition) {
+            if ((!System.IO.File.Exists(m_BreakpointEntry.File.MainFileName))
+                || m_RequestContentLength != m_BreakpointEntry.Block.EndPosition) {
 
-                if (m_RequestContentLength != m_BrekpointEntry.Block.EndPosition) {
+                if (m_RequestContentLength != m_BreakpointEntry.Block.EndPosition) {
                     m_IsDeleteMainFile = true;
                 }
                 //重置索引
@@ -98,11 +98,11 @@ namespace BreakpointTransmission.Service {
                     StartPosition = 0,
                     EndPosition = m_RequestContentLength
                 };
-                m_BrekpointEntry.Block = blockEntry;
+                m_BreakpointEntry.Block = blockEntry;
             }
 
             //导出目标文件路径
-            m_MainFilePath = m_BrekpointEntry.File.MainFileName;
+            m_MainFilePath = m_BreakpointEntry.File.MainFileName;
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace BreakpointTransmission.Service {
             //如果需要重置索引，重置文件
             if (m_IsDeleteMainFile && System.IO.File.Exists(m_MainFilePath)) {
                 System.IO.File.Delete(m_MainFilePath);
-                m_BrekpointEntry.Block.CurrentPosition = 0;
+                m_BreakpointEntry.Block.CurrentPosition = 0;
             }
 
             //创建文件
@@ -144,8 +144,8 @@ namespace BreakpointTransmission.Service {
                 try {
                     System.IO.File.Create(m_MainFilePath).Close();
                 } catch (DirectoryNotFoundException) {
-                    string def = Path.GetDirectoryName(m_MainFilePath);
-                    System.IO.Directory.CreateDirectory(def);
+                    string directoryPath = Path.GetDirectoryName(m_MainFilePath);
+                    System.IO.Directory.CreateDirectory(directoryPath);
                     System.IO.File.Create(m_MainFilePath).Close();
                 }
 
@@ -156,7 +156,7 @@ namespace BreakpointTransmission.Service {
                 }
             }
 
-            BlockEntry block = m_BrekpointEntry.Block;
+            BlockEntry block = m_BreakpointEntry.Block;
 
             //预处理
             m_PluginManager.PreProcess(GetBlockInfo());
@@ -207,7 +207,7 @@ namespace BreakpointTransmission.Service {
                     }
                 } finally {
                     //更新断点文件
-                    string attachContent = Utility.SerializeXml<BreakpointEntry>(m_BrekpointEntry);
+                    string attachContent = Utility.SerializeXml<BreakpointEntry>(m_BreakpointEntry);
                     using (StreamWriter sw = new StreamWriter(m_AttachFilePath, false, Encoding.UTF8)) {
                         sw.Write(attachContent);
                     }
@@ -215,7 +215,7 @@ namespace BreakpointTransmission.Service {
             }
 
 
-            if (m_BrekpointEntry.Block.CurrentPosition == m_BrekpointEntry.Block.EndPosition) {
+            if (m_BreakpointEntry.Block.CurrentPosition == m_BreakpointEntry.Block.EndPosition) {
                 //当上传完成时修改文件为完成文件
                 DeleteTempFile();
             }
@@ -226,7 +226,7 @@ namespace BreakpointTransmission.Service {
             return action.BeginInvoke(userCallback, state);
         }
 
-        public void EndUpload(IAsyncResult asyncResult) {
+        public void EndProcess(IAsyncResult asyncResult) {
             if (asyncResult == null) {
                 throw new ArgumentNullException("asyncResult");
             }
@@ -245,7 +245,7 @@ namespace BreakpointTransmission.Service {
         /// </summary>
         /// <returns></returns>
         public BreakpointEntry GetBlockInfo(){
-            BreakpointEntry result = Utility.DeepClone<BreakpointEntry>(m_BrekpointEntry);
+            BreakpointEntry result = Utility.DeepClone<BreakpointEntry>(m_BreakpointEntry);
             return result;
         }
 

@@ -60,14 +60,14 @@ namespace BreakpointTransmission.Service.Tests {
         }
 
         [Fact]
-        public void EndUploadThrowsWhatTheAsyncUploadThrew() {
+        public void EndProcessThrowsWhatTheAsyncUploadThrew() {
             string directory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Uploads", "async");
             Directory.CreateDirectory(directory);
             File.WriteAllText(Path.Combine(directory, "a.txt"), "old");
             try {
                 BreakpointFileManager manager = new BreakpointFileManager(new HttpContext(new UploadWorkerRequest()));
                 IAsyncResult result = manager.BeginProcess(null, null);
-                Assert.Equal(403, Assert.Throws<HttpException>(() => manager.EndUpload(result)).GetHttpCode());
+                Assert.Equal(403, Assert.Throws<HttpException>(() => manager.EndProcess(result)).GetHttpCode());
             } finally {
                 Directory.Delete(directory, true);
             }

@@ -14,8 +14,8 @@ namespace BreakpointTransmission.Service.Logging {
                 try {
                     System.IO.File.Create(fileName).Close();
                 } catch (DirectoryNotFoundException) {
-                    string def = Path.GetDirectoryName(fileName);
-                    System.IO.Directory.CreateDirectory(def);
+                    string directoryPath = Path.GetDirectoryName(fileName);
+                    System.IO.Directory.CreateDirectory(directoryPath);
                     System.IO.File.Create(fileName).Close();
                 }
             }

@@ -13,13 +13,13 @@ namespace BreakpointTransmission.Service.Routing {
         public string GetUploadFilePath(HttpContext context) {
             RequestParameterEntry parameter = new RequestParameterEntry(context);
 
-            string fielName = parameter.FileName;
+            string fileName = parameter.FileName;
             string identity = parameter.Identity;
             //最终文件路径在断点服务器的Uploads文件夹的每个标记文件夹内
             //断点服务器请确保Uploads文件夹的服务器写入权限
             string uploadsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Uploads");
             string identityPath = Path.Combine(uploadsPath, identity);
-            string filePath = Path.Combine(identityPath, fielName);
+            string filePath = Path.Combine(identityPath, fileName);
 
             if (!IsWithin(uploadsPath, identityPath) || !IsWithin(identityPath, filePath)) {
                 throw new HttpException(403, "invalid file path.");
