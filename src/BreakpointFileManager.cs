@@ -169,7 +169,7 @@ namespace BreakpointTransmission.Service {
 
                 try {
                     //写文件流
-                    using (BreakpointFileWriteStream mainFileStream = new BreakpointFileWriteStream(m_MainFilePath, block, 8192)) {
+                    using (BreakpointFileWriteStream mainFileStream = new BreakpointFileWriteStream(m_MainFilePath, block, bufferSize)) {
 
                         #region 预加载
 
@@ -245,8 +245,7 @@ namespace BreakpointTransmission.Service {
         /// </summary>
         /// <returns></returns>
         public BreakpointEntry GetBlockInfo(){
-            BreakpointEntry result = Utility.DeepClone<BreakpointEntry>(m_BreakpointEntry);
-            return result;
+            return Utility.DeepClone<BreakpointEntry>(m_BreakpointEntry);
         }
 
         public static BreakpointEntry GetBlockInfo(HttpContext context) {
@@ -259,8 +258,7 @@ namespace BreakpointTransmission.Service {
             string attachFilePath;
             GetFilePath(context, out filePath, out mainFilePath, out attachFilePath);
 
-            BreakpointEntry entry = GetCurrentBreakpointEntry(attachFilePath);
-            return entry;
+            return GetCurrentBreakpointEntry(attachFilePath);
         }
 
         /// <summary>
@@ -295,8 +293,6 @@ namespace BreakpointTransmission.Service {
                 throw new ArgumentNullException("context");
             }
 
-            RequestParameterEntry parameter = new RequestParameterEntry(context);
-            
             IHttpUploadFilePathRouting routing = RoutingFactory.GetHttpUploadFilePathRouting();
             filePath = routing.GetUploadFilePath(context);
 

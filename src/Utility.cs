@@ -49,10 +49,8 @@ namespace BreakpointTransmission.Service {
             if (obj == null) {
                 return obj;
             }
-            T result = default(T);
             string content = Utility.SerializeXml<T>(obj);
-            result = Utility.DeserializeXml<T>(content);
-            return result;
+            return Utility.DeserializeXml<T>(content);
         }
 
         public static bool IsUploadData(HttpRequest request) {

@@ -17,7 +17,7 @@ namespace BreakpointTransmission.Service.Entry {
             if(long.TryParse(request.Headers[Const.Request_Parameter_FileSize],out fileSize)){
                 FileSize = fileSize;
             }else{
-                FileSize = -1;
+                FileSize = Const.NotSupportedFileSize;
             }
             
             Identity = HttpUtility.UrlDecode(request.Headers[Const.Request_Parameter_Identity]);
